@@ -543,7 +543,12 @@ namespace CalraVia.Common.CydaRia
                             }
                         }
                     }
-                    // Only VarDied is raised. No rows are removed from the service table here.
+                    // RemoveDevice leaves the service rows to this handler: the dead service's rows
+                    // are removed here.
+                    foreach (DataRow _drDel in glServiceTable.Select("udn = '" + EscapeFilterValue(udn) + "' and serviceid = '" + EscapeFilterValue(serviceID) + "'"))
+                    {
+                        glServiceTable.Rows.Remove(_drDel);
+                    }
                     if (VarDied != null)
                     {
                         VarDied(udn, serviceID);
@@ -1088,6 +1093,12 @@ namespace CalraVia.Common.CydaRia
                     // write to the structured log file
                     glLogger.AppendSLL(glAssemblyName, "Refresh", "Search already started");
                     return;
+                }
+                // The find of the last search is cancelled, or it would report each device and
+                // each change a second time beside the new one.
+                if (glFindData != 0)
+                {
+                    glUPNPFinder.CancelAsyncFind(glFindData);
                 }
                 // Clearing with events before the new find lets clients drop their state before
                 // DeviceAdded events start arriving again.

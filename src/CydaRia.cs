@@ -6,10 +6,14 @@ using System.Xml;
 
 using UPNPLib;
 
-using CalraVia.Common.BtLogger;
-
 namespace CalraVia.Common.CydaRia
 {
+    // Event types of ServiceFinderCallback and DeviceFinderCallback
+    public delegate void StateVariableChangedDelegate(object sender, IUPnPService pus, string pcwszStateVarName, object vaValue, string deviceID);
+    public delegate void ServiceInstanceDiedDelegate(object sender, IUPnPService pus);
+    public delegate void UPxDelegate(object sender, DeviceFinderArgs e);
+    public delegate void UPxDelegateADD(object sender, UPNPLib.IUPnPDevice e);
+
     /// <summary>
     /// Wraps one UPnP service of a device and subscribes to its events. State changes and service
     /// death are re-raised with the device UDN and service id attached.
@@ -21,8 +25,6 @@ namespace CalraVia.Common.CydaRia
         private string _SCPDURL = string.Empty;
 
         public delegate void ServiceVarChangedHandler(string udn, string serviceID, string varName, string varValue);
-        private delegate void StateVariableChangedHandler(object sender, IUPnPService pus, string pcwszStateVarName, object vaValue, string deviceID);
-        private delegate void ServiceInstanceDiedHandler(object sender, IUPnPService pus);
 
         private ServiceVarChangedHandler ServiceVarChanged;
         private VarDiedHandler _varDied;
