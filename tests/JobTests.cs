@@ -187,7 +187,8 @@ namespace CalraVia.Common.CydaRia.Tests
             int start = Await("StartWait", 2);
             Assert.True(start < Await("DeviceAdded <udn>uuid:late-1"));
             Assert.True(Await("StopWait", 2) > start);
-            Assert.True(quiet.ElapsedMilliseconds >= 1000);
+            // A timer may fire a few milliseconds early against the stopwatch
+            Assert.InRange(quiet.ElapsedMilliseconds, 950, 4000);
         }
 
         [Fact]
