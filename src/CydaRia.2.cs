@@ -201,6 +201,10 @@ namespace CalraVia.Common.CydaRia
 
         [ComVisible(false)]
         XmlDataDocument glXmlDataConverter;
+
+        // The tables are changed from callback, network and caller threads: one lock for them
+        [ComVisible(false)]
+        object glLock = new object();
         
         #endregion
 
@@ -487,7 +491,7 @@ namespace CalraVia.Common.CydaRia
         [ComVisible(false)]
         private void UPNPFinderCb_DeviceRemoved(Object sender, DeviceFinderArgs e)
         {
-            lock (new object())
+            lock (glLock)
             {
                 string _udn;
                 try
@@ -524,7 +528,7 @@ namespace CalraVia.Common.CydaRia
         [ComVisible(false)]
         private void UPNPServiceInstanceDiedForward(string udn, string serviceID)
         {
-            lock (new object())
+            lock (glLock)
             {
                 try
                 {
@@ -566,7 +570,7 @@ namespace CalraVia.Common.CydaRia
         [ComVisible(false)]
         private void UPNPStateVariableChangedForward(string udn, string serviceID, string varName, string varValue)
         {
-            lock (new object())
+            lock (glLock)
             {
                 try
                 {
@@ -591,8 +595,12 @@ namespace CalraVia.Common.CydaRia
 
                     // a. Assign the row in service table with these new values
                     string[] _serviceTableRow = new string[] { udn, serviceID, varName, varValue };
-                    // Each change adds a new row. Because constraints are off, an existing row
-                    // with the same key is not updated but duplicated.
+                    // Constraints are off, so the variable's last row is removed first, or the new
+                    // one would stand beside it.
+                    foreach (DataRow _drDel in glServiceTable.Select("udn = '" + EscapeFilterValue(udn) + "' and serviceid = '" + EscapeFilterValue(serviceID) + "' and variable = '" + EscapeFilterValue(varName) + "'"))
+                    {
+                        glServiceTable.Rows.Remove(_drDel);
+                    }
                     _newRow = glServiceTable.Rows.Add(_serviceTableRow);
 
                     // b. Generate the exact XML from the new DataRow
@@ -604,6 +612,11 @@ namespace CalraVia.Common.CydaRia
                     // are used.
                     if (varName == "KO")
                     {
+                        // The new list takes the place of the service's last one
+                        foreach (DataRow _drDel in glKOTable.Select("udn = '" + EscapeFilterValue(udn) + "' and serviceid = '" + EscapeFilterValue(serviceID) + "'"))
+                        {
+                            glKOTable.Rows.Remove(_drDel);
+                        }
                         string[] _splChars = new string[] { ";" };
                         string[] _koSplChars = new string[] { "," };
                         string[] _variables = varValue.Split(_splChars, StringSplitOptions.RemoveEmptyEntries);
@@ -708,7 +721,7 @@ namespace CalraVia.Common.CydaRia
                 }
                 if (IPAddress.Contains("/"))
                 {
-                    IPAddress = IPAddress.Replace("/", string.Empty);
+                    IPAddress = IPAddress.Substring(0, IPAddress.IndexOf('/'));
                 }
                 if (IPAddress.Contains(":"))
                 {
@@ -718,8 +731,8 @@ namespace CalraVia.Common.CydaRia
                 {
                     BtUPNPDevice _btUPNPDevice = new BtUPNPDevice(_docAccess.GetDocumentURL(), e, IPAddress);
                     // A device announced again is removed first, so clients see DeviceRemoved for
-                    // it before the new DeviceAdded. This also keeps the SortedList Add below from
-                    // meeting an existing key.
+                    // it before the new DeviceAdded. The static list may hold it from another
+                    // instance, so it is set below rather than added.
                     if (glDeviceTable.Rows.Contains(_btUPNPDevice.UDN))
                     {
                         glLogger.AppendMLL(glAssemblyName, "AddDevice", "CalraVia Device already found", "UDN: " + _btUPNPDevice.UDN + "\r\nFriendlyName: " + _btUPNPDevice.FriendlyName + "\r\nPresentationURL: " + e.PresentationURL);
@@ -736,7 +749,7 @@ namespace CalraVia.Common.CydaRia
                     _deviceTableRow[4] = _btUPNPDevice.FriendlyName;
 
                     //Add to the sorted list
-                    glUPNPDevicesSortedListTest.Add(_btUPNPDevice.UDN, _btUPNPDevice);
+                    glUPNPDevicesSortedListTest[_btUPNPDevice.UDN] = _btUPNPDevice;
                     // Add the row to the device table
                     DataRow _newRow = glDeviceTable.Rows.Add(_deviceTableRow);
 
@@ -772,7 +785,7 @@ namespace CalraVia.Common.CydaRia
         {
             try
             {
-                lock (new object())
+                lock (glLock)
                 {
                     // An unknown UDN is ignored silently, with no event and no log entry.
                     if (glDeviceTable.Rows.Contains(udn))
@@ -827,7 +840,7 @@ namespace CalraVia.Common.CydaRia
         {
             try
             {
-                lock (new object())
+                lock (glLock)
                 {
                     //Clear the static element also
                     glUPNPDevicesSortedListTest.Clear();
@@ -983,7 +996,7 @@ namespace CalraVia.Common.CydaRia
         [ComVisible(false)]
         private void EventedStop(bool evented)
         {
-            lock (new object())
+            lock (glLock)
             {
                 if (glUPNPFinder != null || glUPNPFinderCallback != null)
                 {

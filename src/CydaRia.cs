@@ -94,8 +94,9 @@ namespace CalraVia.Common.CydaRia
         {
             if (ServiceVarChanged != null)
             {
-                // The value arrives as a COM variant and is passed on as its string form.
-                ServiceVarChanged(_udn, _serviceId, pcwszStateVarName, vaValue.ToString());
+                // The value arrives as a COM variant and is passed on as its string form; an empty
+                // variant comes as null and is passed on as "".
+                ServiceVarChanged(_udn, _serviceId, pcwszStateVarName, Convert.ToString(vaValue));
             }
         }
     }
@@ -171,10 +172,9 @@ namespace CalraVia.Common.CydaRia
                 doc.Load(reader);
             }
 
-            // Walks the second top-level node of the description, which is expected to be the root
-            // holding specVersion and device. Only direct "device" children are read, so embedded
-            // devices nested deeper are not visited.
-            foreach (XmlNode grpNode in doc.ChildNodes[1])   // devices and specVersion                      
+            // Walks the root element of the description, holding specVersion and device. Only direct
+            // "device" children are read, so embedded devices nested deeper are not visited.
+            foreach (XmlNode grpNode in doc.DocumentElement)   // devices and specVersion                      
             {
                 if (grpNode != null && grpNode.Name == "device")   // take device
                 {
@@ -189,7 +189,7 @@ namespace CalraVia.Common.CydaRia
                                     // the case ignored. After the replacements,
                                     // "00:1A:2B:3C:4D:5E" matches. "001A2B3C4D5E" has no
                                     // separators and does not match, so it gets the placeholder.
-                                    Regex macElements = new Regex("^((([0-9A-Fa-z][0-9A-Fa-z])-){5}([0-9A-Fa-z][0-9A-Fa-z]))$", RegexOptions.IgnoreCase);
+                                    Regex macElements = new Regex("^((([0-9A-Fa-f][0-9A-Fa-f])-){5}([0-9A-Fa-f][0-9A-Fa-f]))$", RegexOptions.IgnoreCase);
                                     // Dots and colons become dashes first, so all three common
                                     // separator styles are checked against one pattern.
                                     glMacAddress = fieldNode.InnerText.Replace(".", "-").Replace(":", "-");
@@ -227,7 +227,9 @@ namespace CalraVia.Common.CydaRia
 
                                         foreach (XmlNode serviceNode in fieldNode.ChildNodes)
                                         {
-                                            if (serviceNode != null)
+                                            // An entry without a serviceId, or a comment, is no
+                                            // service and would reuse the last one's values.
+                                            if (serviceNode != null && serviceNode["serviceId"] != null)
                                             {
                                                 foreach (XmlNode serviceVarNode in serviceNode.ChildNodes)
                                                 {
@@ -381,7 +383,7 @@ namespace CalraVia.Common.CydaRia
             // through untouched.
             if ((serviceID.ToLower() == "urn:calravia-it:serviceid:deviceparameters") && (varName.ToLower() == "macaddress"))
             {
-                Regex macElements = new Regex("^((([0-9A-Fa-z][0-9A-Fa-z])-){5}([0-9A-Fa-z][0-9A-Fa-z]))$", RegexOptions.IgnoreCase);
+                Regex macElements = new Regex("^((([0-9A-Fa-f][0-9A-Fa-f])-){5}([0-9A-Fa-f][0-9A-Fa-f]))$", RegexOptions.IgnoreCase);
                 // Normalized the same way as serialNumber in the constructor, so the stored
                 // MacAddress and the forwarded value keep one format. For example,
                 // "00.1A.2B.3C.4D.5E" becomes "00-1A-2B-3C-4D-5E".
@@ -469,30 +471,12 @@ namespace CalraVia.Common.CydaRia
             // callback was created.
             if (_stateVariableChanged != null)
                 _stateVariableChanged(this, pus, pcwszStateVarName, vaValue, this.UDN);
-
-            try
-            {
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(pus);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
         }
 
         protected virtual void OnServiceInstanceDied(UPNPLib.IUPnPService pus)
         {
             if (_serviceInstanceDied != null)
                 _serviceInstanceDied(this, pus);
-
-            try
-            {
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(pus);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
         }
 
         #region IUPnPServiceCallback Members
@@ -504,9 +488,11 @@ namespace CalraVia.Common.CydaRia
         {
             OnStateVariableChanged(pus, pcwszStateVarName, vaValue);
 
+            // pus also holds the device's service that BtUPNPService keeps: only the reference
+            // that this call brought in is released.
             try
             {
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(pus);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(pus);
             }
             catch (Exception)
             {
@@ -521,9 +507,11 @@ namespace CalraVia.Common.CydaRia
         {
             OnServiceInstanceDied(pus);
 
+            // pus also holds the device's service that BtUPNPService keeps: only the reference
+            // that this call brought in is released.
             try
             {
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(pus);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(pus);
             }
             catch (Exception)
             {

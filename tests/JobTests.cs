@@ -71,13 +71,13 @@ namespace CalraVia.Common.CydaRia.Tests
             }
         }
 
-        private Device Add(string udn, string serial = "00:1A:2B:3C:4D:5E", string type = "urn:schemas-calravia-it:device:Panel:1", bool udnFirst = true)
+        private Device Add(string udn, string serial = "00:1A:2B:3C:4D:5E", string type = "urn:schemas-calravia-it:device:Panel:1", bool udnFirst = true, string presentation = "/")
         {
             string udnNode = "<UDN>" + udn + "</UDN>";
             string path = Path.Combine(_folder, _devices.Count + ".xml");
             File.WriteAllText(path, "<?xml version=\"1.0\"?><root xmlns=\"urn:schemas-upnp-org:device-1-0\"><device><deviceType>" + type
                 + "</deviceType><friendlyName>Panel</friendlyName><modelName>P-1</modelName><serialNumber>" + serial + "</serialNumber>" + (udnFirst ? udnNode : "")
-                + "<presentationURL>/</presentationURL><serviceList><service><serviceId>" + Parameters + "</serviceId><eventSubURL>/event</eventSubURL></service></serviceList>"
+                + "<presentationURL>" + presentation + "</presentationURL><serviceList><service><serviceId>" + Parameters + "</serviceId><eventSubURL>/event</eventSubURL></service></serviceList>"
                 + (udnFirst ? "" : udnNode) + "</device></root>");
             Device device = new Device(path);
             device.Start();
@@ -101,12 +101,15 @@ namespace CalraVia.Common.CydaRia.Tests
         {
             Add("uuid:search-1");
             Add("uuid:search-other", type: "urn:schemas-upnp-org:device:MediaServer:1");
+            Add("uuid:search-path", presentation: "http://127.0.0.1/web/index.html");
             _cydaRia.Start();
             Assert.False(_cydaRia.IsReady);
             int stop = Await("StopWait");
             Assert.Equal("StartWait", _events[0]);
             Assert.True(Await("DeviceAdded <udn>uuid:search-1</udn><mac>00-1A-2B-3C-4D-5E</mac><ip>127.0.0.1</ip><modelname>P-1</modelname><friendlyname>Panel</friendlyname>") < stop);
             Assert.DoesNotContain(_events, e => e.Contains("search-other"));
+            // Only the host of a presentation URL with a path is the device's ip
+            Assert.True(Await("DeviceAdded <udn>uuid:search-path</udn><mac>00-1A-2B-3C-4D-5E</mac><ip>127.0.0.1</ip>") < stop);
             Assert.True(_cydaRia.IsReady);
         }
 
@@ -141,6 +144,11 @@ namespace CalraVia.Common.CydaRia.Tests
             Assert.EndsWith("<UPNPData />", _cydaRia.GetDevicesFromKO("99"));
             // A ko/sysaddress pair that two devices publish names no device
             Assert.Equal("0.0.0.0", _cydaRia.GetIPFromKOAndSysaddress("30", "1"));
+            // The same list again takes the place of the last one
+            first.Set(Parameters, "KO", "150,8982;20,8982;21;30,1");
+            Await("VarChanged <udn>uuid:ko-1", 2);
+            Assert.Equal("127.0.0.1", _cydaRia.GetIPFromKOAndSysaddress("20", "8982"));
+            Assert.Single(_cydaRia.GetServices("udn", "uuid:ko-1").Split("<service>").Skip(1));
         }
 
         [Fact]
