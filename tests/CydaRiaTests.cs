@@ -19,7 +19,7 @@ namespace CalraVia.Common.CydaRia.Tests
     /// Each test drives a real CydaRia through the real UPNPLib stand-in, with stand-in devices
     /// started in this process from descriptions written here.
     /// </summary>
-    public class JobTests : IDisposable
+    public class CydaRiaTests : IDisposable
     {
         private const string Parameters = "urn:calravia-it:serviceId:DeviceParameters";
         private readonly string _folder = Directory.CreateTempSubdirectory("cydaria").FullName;
@@ -27,7 +27,7 @@ namespace CalraVia.Common.CydaRia.Tests
         private readonly List<string> _events = new List<string>();
         private readonly List<Device> _devices = new List<Device>();
 
-        public JobTests()
+        public CydaRiaTests()
         {
             _cydaRia = new CydaRia(Path.Combine(_folder, "log"));
             _cydaRia.StartWait += () => Record("StartWait");
