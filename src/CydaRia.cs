@@ -148,7 +148,7 @@ namespace CalraVia.Common.CydaRia
         BtLogger glLogger;
         [ComVisible(false)]
         //Static because we are supposed to use in a static method
-        static SortedList glUPNPDevicesSortedListTest = new System.Collections.SortedList();
+        static SortedList glUPNPDevicesSortedList = new System.Collections.SortedList();
         /// <summary>
         /// This flag is static, so every instance shares it. A search started by one instance makes
         /// lookups on all instances return empty until it completes.
@@ -216,13 +216,13 @@ namespace CalraVia.Common.CydaRia
         public CydaRia()
         {
             //This constructor have no arguments
-            string glLogPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\CalraVia\CydaRia_0100" + @"\Log";
+            string _logPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\CalraVia\CydaRia_0100" + @"\Log";
 
-            if (!Directory.Exists(glLogPath))
+            if (!Directory.Exists(_logPath))
             {
-                System.IO.Directory.CreateDirectory(glLogPath);
+                System.IO.Directory.CreateDirectory(_logPath);
             }
-            glLogger = new BtLogger(Assembly.GetExecutingAssembly().GetName().Name, Assembly.GetExecutingAssembly().GetName().Version.Major, Assembly.GetExecutingAssembly().GetName().Version.Minor, Assembly.GetExecutingAssembly().GetName().Version.Revision, glLogPath);
+            glLogger = new BtLogger(Assembly.GetExecutingAssembly().GetName().Name, Assembly.GetExecutingAssembly().GetName().Version.Major, Assembly.GetExecutingAssembly().GetName().Version.Minor, Assembly.GetExecutingAssembly().GetName().Version.Revision, _logPath);
             InitializeCydaRia();
         }
         public CydaRia(string LogPath)
@@ -249,7 +249,7 @@ namespace CalraVia.Common.CydaRia
         #region Privates
         // Install the event handlers to the UPNP callback object.
         [ComVisible(false)]
-        private void InizializeFinder()
+        private void InitializeFinder()
         {
             glUPNPFinderCallback = new DeviceFinderCallback();
             glUPNPFinder = new UPNPLib.UPnPDeviceFinderClass();
@@ -391,7 +391,7 @@ namespace CalraVia.Common.CydaRia
             // before Stop. A stopped instance ignores network changes.
             if (glUPNPFinder != null && glUPNPFinderCallback != null)
             {
-                bool glNetworksUp = false;
+                bool _networksUp = false;
                 NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
 
                 // Stop the search first
@@ -401,13 +401,13 @@ namespace CalraVia.Common.CydaRia
                     // Check if the interface is UP
                     if (networkInterface.OperationalStatus == OperationalStatus.Up)
                     {
-                        glNetworksUp = true;
+                        _networksUp = true;
                     }
                     // Log the status of the interface
                     glLogger.AppendSLL(glAssemblyName, "OnNetworkChanged", networkInterface.Name + " is " + networkInterface.OperationalStatus.ToString());
                 }
                 // If any interface is UP then start the search
-                if (glNetworksUp)
+                if (_networksUp)
                 {
                     // Refresh works here because EventedStop set the finder to null and
                     // glSearchCompleted to true, so a new finder is created and a new search
@@ -749,7 +749,7 @@ namespace CalraVia.Common.CydaRia
                     _deviceTableRow[4] = _btUPNPDevice.FriendlyName;
 
                     //Add to the sorted list
-                    glUPNPDevicesSortedListTest[_btUPNPDevice.UDN] = _btUPNPDevice;
+                    glUPNPDevicesSortedList[_btUPNPDevice.UDN] = _btUPNPDevice;
                     // Add the row to the device table
                     DataRow _newRow = glDeviceTable.Rows.Add(_deviceTableRow);
 
@@ -792,7 +792,7 @@ namespace CalraVia.Common.CydaRia
                     {
                         // If the Devices List is part of the data,
                         //      Destroy it
-                        glUPNPDevicesSortedListTest.Remove(udn);
+                        glUPNPDevicesSortedList.Remove(udn);
 
                         // Remove the device from device table
                         // UDN is the primary key of the device table
@@ -843,7 +843,7 @@ namespace CalraVia.Common.CydaRia
                 lock (glLock)
                 {
                     //Clear the static element also
-                    glUPNPDevicesSortedListTest.Clear();
+                    glUPNPDevicesSortedList.Clear();
                     // now there are no devices
                     // 1. Raise VarDied from service table and clear service table and ko table
                     int resume = 0;
@@ -1099,7 +1099,7 @@ namespace CalraVia.Common.CydaRia
             {
                 if (glUPNPFinder == null || glUPNPFinderCallback == null)
                 {
-                    InizializeFinder();
+                    InitializeFinder();
                 }
                 if (glSearchCompleted == false)
                 {
