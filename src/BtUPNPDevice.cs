@@ -490,14 +490,7 @@ namespace CalraVia.Common.CydaRia
 
             // pus also holds the device's service that BtUPNPService keeps: only the reference
             // that this call brought in is released.
-            try
-            {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(pus);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            Marshal.ReleaseComObject(pus);
         }
 
         /// <summary>
@@ -509,14 +502,7 @@ namespace CalraVia.Common.CydaRia
 
             // pus also holds the device's service that BtUPNPService keeps: only the reference
             // that this call brought in is released.
-            try
-            {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(pus);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            Marshal.ReleaseComObject(pus);
         }
 
         #endregion
@@ -623,7 +609,6 @@ namespace CalraVia.Common.CydaRia
         /// </summary>
         public void DeviceAdded(int lFindData, IUPnPDevice pDevice)
         {            
-            string fn = pDevice.FriendlyName;
             OnAdded(pDevice);           
         }
 

@@ -982,11 +982,7 @@ namespace CalraVia.Common.CydaRia
                     #endregion
                 }
             }
-            if (_drIPS != null)
-            {
-                return _drIPS;
-            }
-            return null;
+            return _drIPS;
         }
         // This method stops the searching for any CalraVia Devices,
         // releases the finder and clears the devices and services
@@ -1117,7 +1113,7 @@ namespace CalraVia.Common.CydaRia
                 // DeviceAdded events start arriving again.
                 ClearDevices(true);
                 // Start the search for upnp:rootdevice
-                glFindData = glUPNPFinder.CreateAsyncFind("upnp:rootdevice", Convert.ToUInt32(0), glUPNPFinderCallback);
+                glFindData = glUPNPFinder.CreateAsyncFind("upnp:rootdevice", 0, glUPNPFinderCallback);
                 // Write to the structured log file
                 glLogger.AppendSLL(glAssemblyName, "Refresh", "Start searching");
 

@@ -36,7 +36,6 @@ namespace UPNPLib
 
     public interface IUPnPDevice
     {
-        string FriendlyName { get; }
         string PresentationURL { get; }
         string UniqueDeviceName { get; }
         Dictionary<string, UPnPService> Services { get; }
@@ -163,7 +162,6 @@ namespace UPNPLib
             XNamespace ns = "urn:schemas-upnp-org:device-1-0";
             XElement device = XDocument.Parse(Find.Http.GetStringAsync(location).Result).Root.Element(ns + "device");
             UniqueDeviceName = (string)device.Element(ns + "UDN");
-            FriendlyName = (string)device.Element(ns + "friendlyName");
             string presentationURL = (string)device.Element(ns + "presentationURL");
             PresentationURL = presentationURL == null ? string.Empty : new Uri(new Uri(location), presentationURL).ToString();
             Services = new Dictionary<string, UPnPService>();
@@ -173,7 +171,6 @@ namespace UPNPLib
             }
         }
 
-        public string FriendlyName { get; }
         public string PresentationURL { get; }
         public string UniqueDeviceName { get; }
         public Dictionary<string, UPnPService> Services { get; }
